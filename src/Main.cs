@@ -559,7 +559,8 @@ namespace Bootloader_730
                         break;
                 }
             }
-            else if (runme.Responding == false)
+            // A process with no main window counts as responding, as .NET has it; Mono always says false.
+            else if (runme.MainWindowHandle != IntPtr.Zero && runme.Responding == false)
             {
                 MessageBox.Show("!runme.Responding");
                 try

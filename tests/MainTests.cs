@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -36,12 +38,29 @@ namespace Bootloader_730.Tests
             form.Show();
         }
 
+        private void Call(string name, params object[] args)
+        {
+            typeof(Main).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+
         private T Field<T>(string name)
         {
             return (T)typeof(Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
         private TextBox Address { get { return Field<TextBox>("IP_textbox"); } }
+
+        private string Status { get { return Field<ToolStripStatusLabel>("toolStripStatusLabel1").Text; } }
+
+        private void WaitFor(string timer)
+        {
+            Stopwatch waited = Stopwatch.StartNew();
+            while (Field<System.Windows.Forms.Timer>(timer).Enabled && waited.Elapsed.TotalSeconds < 30)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
 
         [Fact]
         public void Start_shows_the_revision_and_reads_the_built_in_image()
@@ -70,6 +89,28 @@ namespace Bootloader_730.Tests
             Assert.True(Field<ToolTip>("toolTip1").Active);
             Address.Text = "127.0.0.1";
             Assert.False(Field<ToolTip>("toolTip1").Active);
+        }
+
+        [Fact]
+        public void Ping_finds_a_host_that_answers()
+        {
+            Start("ping.exe");
+            Address.Text = "127.0.0.1";
+            Call("Ping_button_Click", null, EventArgs.Empty);
+            Assert.False(Field<Button>("Upload_button").Enabled);
+            WaitFor("timer_ping");
+            Assert.Equal("Found", Status);
+            Assert.True(Field<Button>("Upload_button").Enabled && Field<Button>("Ping_button").Enabled);
+        }
+
+        [Fact]
+        public void Ping_of_a_name_that_does_not_resolve_has_no_response()
+        {
+            Start("ping.exe");
+            Address.Text = "no-such-encoder";
+            Call("Ping_button_Click", null, EventArgs.Empty);
+            WaitFor("timer_ping");
+            Assert.Equal("No Response", Status);
         }
     }
 }
