@@ -516,7 +516,8 @@ namespace Bootloader_730
                 }
                 catch { }
             }
-            else if (runme.Responding == false)
+            // A process with no main window counts as responding, as .NET has it; Mono always says false.
+            else if (runme.MainWindowHandle != IntPtr.Zero && runme.Responding == false)
             {
                 try
                 {

@@ -15,6 +15,7 @@ namespace Bootloader_730.Tests
         private static readonly string output = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly string old_dir = Environment.CurrentDirectory;
+        private Process server;
         private Main form;
 
         public MainTests()
@@ -26,6 +27,11 @@ namespace Bootloader_730.Tests
         public void Dispose()
         {
             if (form != null) form.Close();
+            if (server != null)
+            {
+                server.Kill();
+                server.WaitForExit();
+            }
             Environment.CurrentDirectory = old_dir;
             Directory.Delete(work, true);
         }
@@ -60,6 +66,56 @@ namespace Bootloader_730.Tests
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
+        }
+
+        // The encoder's stand-in: Debian's TFTP server on a loopback address of the test's own.
+        private string Serve(string address)
+        {
+            string folder = Path.Combine(work, "encoder");
+            Directory.CreateDirectory(folder);
+            server = Process.Start(new ProcessStartInfo("/usr/sbin/in.tftpd", "-L -a " + address + ":69 -c -u root -s " + folder) { UseShellExecute = false });
+            Thread.Sleep(300);
+            return folder;
+        }
+
+        // Presses Yes on the "Are you sure?" box once it is open, as a user would.
+        private void AnswerYes()
+        {
+            System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 };
+            answer.Tick += delegate
+            {
+                foreach (Form open in Application.OpenForms)
+                    if (open.Text == "Are you sure?")
+                        foreach (Control control in open.Controls)
+                            if (control is Button && control.Text.Replace("&", "") == "Yes")
+                            {
+                                answer.Dispose();
+                                ((Button)control).PerformClick();
+                                return;
+                            }
+            };
+            answer.Start();
+        }
+
+        private string Upload(string address, string stand_in)
+        {
+            Start(stand_in);
+            Address.Text = address;
+            AnswerYes();
+            Call("button2_Click", null, EventArgs.Empty);
+            Assert.Equal("Uploading Rev 2.9", Status);
+            WaitFor("timer_tftp");
+            Assert.False(File.Exists("W32buff_.tmp"));
+            return Status;
+        }
+
+        private DragEventArgs Drop(string name, string text)
+        {
+            File.WriteAllText(name, text);
+            IDataObject data = new DataObject(DataFormats.FileDrop, new[] { Path.Combine(work, name) });
+            DragEventArgs drag = new DragEventArgs(data, 0, 0, 0, DragDropEffects.All, DragDropEffects.None);
+            Call("Main_DragEnter", null, drag);
+            return drag;
         }
 
         [Fact]
@@ -111,6 +167,49 @@ namespace Bootloader_730.Tests
             Call("Ping_button_Click", null, EventArgs.Empty);
             WaitFor("timer_ping");
             Assert.Equal("No Response", Status);
+        }
+
+        [Fact]
+        public void Upload_sends_the_built_in_image()
+        {
+            string folder = Serve("127.0.0.71");
+            Assert.Equal("Complete!", Upload("127.0.0.71", "TFTP.exe"));
+            string sent = File.ReadAllText(Path.Combine(folder, "W32buff_.tmp"));
+            Assert.Equal(Field<string>("hexdata").Replace("\r", ""), sent.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void Upload_with_no_server_times_out()
+        {
+            Assert.Equal("Timed Out", Upload("127.0.0.72", "TFTP.exe"));
+        }
+
+        [Fact]
+        public void Upload_falls_back_to_the_embedded_client_when_TFTP_exe_is_missing()
+        {
+            string folder = Serve("127.0.0.73");
+            Assert.Equal("Complete!", Upload("127.0.0.73", "ping.exe"));
+            Assert.True(File.Exists(Path.Combine(folder, "W32buff_.tmp")));
+        }
+
+        [Fact]
+        public void Only_a_hex_file_with_the_header_line_is_taken_and_uploaded()
+        {
+            string folder = Serve("127.0.0.74");
+            Start("TFTP.exe");
+            Address.Text = "127.0.0.74";
+            Assert.Equal(DragDropEffects.None, Drop("notes.txt", ":020000040000FA\n").Effect);
+            Assert.Equal(DragDropEffects.None, Drop("other.hex", ":00000001FF\n").Effect);
+            Assert.Equal("", Field<string>("path"));
+
+            DragEventArgs drop = Drop("custom.hex", ":020000040000FA\n:00000001FF\n");
+            Assert.Equal(DragDropEffects.All, drop.Effect);
+            AnswerYes();
+            Call("Main_DragDrop", null, drop);
+            Assert.Equal("Uploading Custom File", Status);
+            WaitFor("timer_tftp");
+            Assert.Equal("Complete!", Status);
+            Assert.Equal(":020000040000FA\n:00000001FF\n", File.ReadAllText(Path.Combine(folder, "custom.hex")).Replace("\r", ""));
         }
     }
 }
