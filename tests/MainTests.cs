@@ -97,9 +97,9 @@ namespace Bootloader_730.Tests
             answer.Start();
         }
 
-        private string Upload(string address, string stand_in)
+        private string Upload(string address, params string[] stand_ins)
         {
-            Start(stand_in);
+            Start(stand_ins);
             Address.Text = address;
             AnswerYes();
             Call("button2_Click", null, EventArgs.Empty);
@@ -188,7 +188,7 @@ namespace Bootloader_730.Tests
         public void Upload_falls_back_to_the_embedded_client_when_TFTP_exe_is_missing()
         {
             string folder = Serve("127.0.0.73");
-            Assert.Equal("Complete!", Upload("127.0.0.73", "ping.exe"));
+            Assert.Equal("Complete!", Upload("127.0.0.73"));
             Assert.True(File.Exists(Path.Combine(folder, "W32buff_.tmp")));
         }
 
