@@ -201,11 +201,11 @@ namespace Bootloader_730
                 path = "";
                 return;
             }
-            // Accepts only a .hex name, no upload in progress, and a first line exactly equal to
-            // hex_starts_with_this.
+            // Accepts only a .hex name, no upload or ping in progress, and a first line exactly equal
+            // to hex_starts_with_this.
             if (e.Data.GetDataPresent(DataFormats.FileDrop) &&
-                path.IndexOf(".hex") == path.Length - 4 &&
-                timer_tftp.Enabled == false &&
+                path.EndsWith(".hex", StringComparison.OrdinalIgnoreCase) &&
+                timer_tftp.Enabled == false && timer_ping.Enabled == false &&
                 check_stream.ReadLine() == hex_starts_with_this)
             {
                 e.Effect = DragDropEffects.All;
@@ -274,9 +274,9 @@ namespace Bootloader_730
 
         private void button2_Click(object sender, System.EventArgs e)
         {
-            // The tftp timer doubles as the busy flag: it is on from a successful start until the
-            // tick handler sees the process exit.
-            if (timer_tftp.Enabled == true) return; //Already running, don't let it run over itself
+            // The tftp and ping timers double as the busy flag: each is on from a successful start
+            // until its tick handler sees the shared process exit.
+            if (timer_tftp.Enabled == true || timer_ping.Enabled == true) return; //Already running, don't let it run over itself
 
 
             String warning = ("Updating the Firmware can only be done if you are on a LAN\n"
