@@ -242,7 +242,7 @@ namespace Bootloader_730
                 IP_textbox.Text = "0.0.0.0";
                 // The address saved on closing comes back here; the placeholder above stays shown
                 // when no value can be read.
-                IP_textbox.Text = (String)Application.UserAppDataRegistry.GetValue("IP");
+                IP_textbox.Text = (String)Application.UserAppDataRegistry.GetValue("IP", IP_textbox.Text);
             }
             catch
             {
