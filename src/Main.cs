@@ -308,7 +308,11 @@ namespace Bootloader_730
                     path = temp_file;
                     toolStripStatusLabel1.Text = "Uploading Rev " + REV;
                 }
-                catch { }
+                catch (System.Exception ex)
+                {
+                    MessageBox.Show("The firmware could not be written to the working folder. " + ex.Message);
+                    return;
+                }
             }
             else
             {
