@@ -388,17 +388,18 @@ namespace Bootloader_730
                 {
                     if (!System.IO.File.Exists(inoTFTP_file))
                     {
-                        Stream inputStream = _assembly.GetManifestResourceStream("Bootloader_730." + inoTFTP_file);
-                        Stream outputStream = System.IO.File.OpenWrite(inoTFTP_file);
-                        System.IO.File.SetAttributes(inoTFTP_file, System.IO.FileAttributes.Hidden);
-                        Byte[] buf = new Byte[1024];
-                        int len;
-                        // Copies the embedded program in 1024-byte chunks until Read returns 0.
-                        while ((len = inputStream.Read(buf, 0, 1024)) > 0)
+                        using (Stream inputStream = _assembly.GetManifestResourceStream("Bootloader_730." + inoTFTP_file))
+                        using (Stream outputStream = System.IO.File.OpenWrite(inoTFTP_file))
                         {
-                            outputStream.Write(buf, 0, len);
+                            System.IO.File.SetAttributes(inoTFTP_file, System.IO.FileAttributes.Hidden);
+                            Byte[] buf = new Byte[1024];
+                            int len;
+                            // Copies the embedded program in 1024-byte chunks until Read returns 0.
+                            while ((len = inputStream.Read(buf, 0, 1024)) > 0)
+                            {
+                                outputStream.Write(buf, 0, len);
+                            }
                         }
-                        outputStream.Close();
                     }
                     start_tftp(inoTFTP_file); //Again
                 }
@@ -425,6 +426,16 @@ namespace Bootloader_730
 
             try
             {
+                // Stops a transfer or ping still running at close and waits for it to exit, so the
+                // files it may still be reading can be deleted below. Kill throws when nothing was
+                // started or the process has already exited, so failures are ignored.
+                runme.Kill();
+                runme.WaitForExit();
+            }
+            catch { }
+
+            try
+            {
                 if (System.IO.File.Exists(temp_file))
                     System.IO.File.Delete(temp_file);
             }
@@ -433,14 +444,6 @@ namespace Bootloader_730
             {
                 if (System.IO.File.Exists(inoTFTP_file))
                     System.IO.File.Delete(inoTFTP_file);
-            }
-            catch { }
-
-            try
-            {
-                // Stops a transfer or ping still running at close. Kill throws when nothing was
-                // started or the process has already exited, so failures are ignored.
-                runme.Kill();
             }
             catch { }
             try
