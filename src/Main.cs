@@ -95,7 +95,7 @@ namespace Bootloader_730
             this.Upload_button.TabIndex = 8;
             this.Upload_button.Text = "Upload";
             this.Upload_button.UseVisualStyleBackColor = true;
-            this.Upload_button.Click += new System.EventHandler(this.button2_Click);
+            this.Upload_button.Click += new System.EventHandler(this.Upload_button_Click);
             // 
             // statusStrip1
             // 
@@ -177,7 +177,7 @@ namespace Bootloader_730
         {
             // A drop only arrives when DragEnter accepted the file, so the path it stored makes
             // the upload send that file instead of the built-in image.
-            button2_Click(null, null);
+            Upload_button_Click(null, null);
         }
 
         private void Main_DragEnter(object sender, System.Windows.Forms.DragEventArgs e)
@@ -272,7 +272,7 @@ namespace Bootloader_730
             }
         }
 
-        private void button2_Click(object sender, System.EventArgs e)
+        private void Upload_button_Click(object sender, System.EventArgs e)
         {
             // The tftp and ping timers double as the busy flag: each is on from a successful start
             // until its tick handler sees the shared process exit.

@@ -102,7 +102,7 @@ namespace Bootloader_730.Tests
             Start(stand_ins);
             Address.Text = address;
             AnswerYes();
-            Call("button2_Click", null, EventArgs.Empty);
+            Call("Upload_button_Click", null, EventArgs.Empty);
             Assert.Equal("Uploading Rev 2.9", Status);
             WaitFor("timer_tftp");
             Assert.False(File.Exists("W32buff_.tmp"));
